@@ -102,10 +102,11 @@ namespace PeltaRix.Backend
         private static Task<bool> ForEachSession(string applicationName, Func<SimpleAudioVolume, Task> action, [CallerMemberName] string caller = null) => Run(false, async () =>
         {
             List<VolumeObject> sessions = GetSessions();
+            List<SimpleAudioVolume> volumes = new List<SimpleAudioVolume>();
             try
             {
-                List<SimpleAudioVolume> volumes = sessions.Where(s => GetApplicationName(s) == applicationName)
-                    .Select(s => s.AudioSession.QueryInterface<SimpleAudioVolume>()).ToList();
+                volumes.AddRange(sessions.Where(s => GetApplicationName(s) == applicationName)
+                    .Select(s => s.AudioSession.QueryInterface<SimpleAudioVolume>()));
                 if (volumes.Count == 0)
                 {
                     Logger.Instance.LogMessage(TracingLevel.WARN, $"{caller} No applications found with name: {applicationName}");
@@ -113,11 +114,11 @@ namespace PeltaRix.Backend
                 }
 
                 await Task.WhenAll(volumes.Select(action)).ConfigureAwait(false);
-                volumes.ForEach(v => v.Dispose());
                 return true;
             }
             finally
             {
+                volumes.ForEach(v => v.Dispose());
                 sessions.ForEach(s => s.Dispose());
             }
         }, caller);
