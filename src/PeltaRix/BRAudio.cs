@@ -56,7 +56,7 @@ namespace PeltaRix
         /// <returns></returns>
         public static Task<bool> AdjustAppVolume(string applicationName, int volumeStep)
         {
-            return PeltaRix.Backend.AppVolume.AdjustAppVolume(applicationName, volumeStep);
+            return AppVolume.AdjustAppVolume(applicationName, volumeStep);
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace PeltaRix
         /// <returns>Name of the default playback device</returns>
         public static string GetDefaultPlaybackDeviceName()
         {
-            return SystemVolume.GetPlaybackDeviceName(BRAudio.DEFAULT_ENDPOINT);
+            return SystemVolume.GetPlaybackDeviceName(DEFAULT_ENDPOINT);
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace PeltaRix
         /// <returns>Name of the default communication device</returns>
         public static string GetDefaultCommunicationDeviceName()
         {
-            return SystemVolume.GetCommunicationDeviceName(BRAudio.DEFAULT_ENDPOINT);
+            return SystemVolume.GetCommunicationDeviceName(DEFAULT_ENDPOINT);
         }
 
         /// <summary>
@@ -273,7 +273,7 @@ namespace PeltaRix
         /// <returns>Name of the default recording device</returns>
         public static string GetDefaultRecordingDeviceName()
         {
-            return SystemVolume.GetRecordingDeviceName(BRAudio.DEFAULT_ENDPOINT);
+            return SystemVolume.GetRecordingDeviceName(DEFAULT_ENDPOINT);
         }
 
         /// <summary>
@@ -403,7 +403,7 @@ namespace PeltaRix
         /// </summary>
         /// <param name="playbackDeviceName">Playback Device Name, Empty for default device</param>
         /// <returns>true or false for success</returns>
-        public static bool TogglePlaybackDeviceMuteStatus(string playbackDeviceName = "DEFAULT_ENDPOINT")
+        public static bool TogglePlaybackDeviceMuteStatus(string playbackDeviceName = DEFAULT_ENDPOINT)
         {
             return SystemVolume.TogglePlaybackDeviceMuteStatus(playbackDeviceName);
         }
@@ -413,7 +413,7 @@ namespace PeltaRix
         /// </summary>
         /// <param name="recordingDeviceName">Recording Device Name, Empty for default device</param>
         /// <returns>true or false for success</returns>
-        public static bool ToggleRecordingDeviceMuteStatus(string recordingDeviceName = "DEFAULT_ENDPOINT")
+        public static bool ToggleRecordingDeviceMuteStatus(string recordingDeviceName = DEFAULT_ENDPOINT)
         {
             return SystemVolume.ToggleRecordingDeviceMuteStatus(recordingDeviceName);
         }
