@@ -87,8 +87,8 @@ namespace PeltaRix
                 // Default, let system decide
                 if (playbackDeviceName != DEFAULT_ENDPOINT)
                 {
-                    var deviceNames = (await GetAllPlaybackDevices()).FirstOrDefault(d => d.FriendlyName == playbackDeviceName);
-                    playbackDeviceId = deviceNames?.DeviceID;
+                    var playbackDevice = (await GetAllPlaybackDevices()).FirstOrDefault(d => d.FriendlyName == playbackDeviceName);
+                    playbackDeviceId = playbackDevice?.DeviceID;
                 }
 
                 if (playbackDeviceName != DEFAULT_ENDPOINT && string.IsNullOrEmpty(playbackDeviceId))
@@ -140,8 +140,8 @@ namespace PeltaRix
                 // Default, let system decide
                 if (playbackDeviceName != DEFAULT_ENDPOINT)
                 {
-                    var deviceNames = (await GetAllPlaybackDevices()).FirstOrDefault(d => d.FriendlyName == playbackDeviceName);
-                    playbackDeviceId = deviceNames?.DeviceID;
+                    var playbackDevice = (await GetAllPlaybackDevices()).FirstOrDefault(d => d.FriendlyName == playbackDeviceName);
+                    playbackDeviceId = playbackDevice?.DeviceID;
                 }
 
                 if (playbackDeviceName != DEFAULT_ENDPOINT && string.IsNullOrEmpty(playbackDeviceId))
@@ -198,8 +198,8 @@ namespace PeltaRix
         {
             try
             {
-                var deviceNames = (await GetAllPlaybackDevices()).FirstOrDefault(d => d.FriendlyName == playbackDeviceName);
-                string playbackDeviceId = deviceNames?.DeviceID;
+                var playbackDevice = (await GetAllPlaybackDevices()).FirstOrDefault(d => d.FriendlyName == playbackDeviceName);
+                string playbackDeviceId = playbackDevice?.DeviceID;
                 if (string.IsNullOrEmpty(playbackDeviceId))
                 {
                     Logger.Instance.LogMessage(TracingLevel.ERROR, "SetDefaultPlaybackDeviceByDeviceFriendlyName Could not find DeviceId for playback device: " + playbackDeviceName);
@@ -228,8 +228,8 @@ namespace PeltaRix
         {
             try
             {
-                var deviceNames = (await GetAllPlaybackDevices()).FirstOrDefault(d => d.FriendlyName == communicationDeviceName);
-                string playbackDeviceId = deviceNames?.DeviceID;
+                var playbackDevice = (await GetAllPlaybackDevices()).FirstOrDefault(d => d.FriendlyName == communicationDeviceName);
+                string playbackDeviceId = playbackDevice?.DeviceID;
                 if (string.IsNullOrEmpty(playbackDeviceId))
                 {
                     Logger.Instance.LogMessage(TracingLevel.ERROR, "SetDefaultPlaybackCommunicationDeviceFriendlyName Could not find DeviceId for device: " + communicationDeviceName);
@@ -285,8 +285,8 @@ namespace PeltaRix
         {
             try
             {
-                var deviceIds = (await GetAllRecordingDevices()).FirstOrDefault(d => d.FriendlyName == recordingDeviceName);
-                string recordingDeviceId = deviceIds?.DeviceID;
+                var recordingDevice = (await GetAllRecordingDevices()).FirstOrDefault(d => d.FriendlyName == recordingDeviceName);
+                string recordingDeviceId = recordingDevice?.DeviceID;
                 if (string.IsNullOrEmpty(recordingDeviceId))
                 {
                     Logger.Instance.LogMessage(TracingLevel.ERROR, "SetDefaultRecordingDeviceByDeviceFriendlyName Could not find DeviceId for recording device: " + recordingDeviceName);
@@ -314,8 +314,8 @@ namespace PeltaRix
         {
             try
             {
-                var deviceNames = (await GetAllRecordingDevices()).FirstOrDefault(d => d.FriendlyName == communicationDeviceName);
-                string recordingDeviceId = deviceNames?.DeviceID;
+                var recordingDevice = (await GetAllRecordingDevices()).FirstOrDefault(d => d.FriendlyName == communicationDeviceName);
+                string recordingDeviceId = recordingDevice?.DeviceID;
                 if (string.IsNullOrEmpty(recordingDeviceId))
                 {
                     Logger.Instance.LogMessage(TracingLevel.ERROR, "SetDefaultRecordingCommunicationDeviceFriendlyName Could not find DeviceId for device: " + communicationDeviceName);
