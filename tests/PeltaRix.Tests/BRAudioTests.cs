@@ -26,17 +26,17 @@ namespace PeltaRix.Tests
         }
 
         [Theory]
-        [InlineData(3, "Headset Earphone", "Headset Earphone|Headset Earphone|Microphone|Headset Microphone", "Speakers")]
-        [InlineData(4, "Speakers", "Speakers|Speakers|Microphone|Headset Microphone", "Headset Earphone")]
-        [InlineData(5, "Headset Microphone", "Speakers|Headset Earphone|Headset Microphone|Headset Microphone", "Microphone")]
-        [InlineData(6, "Microphone", "Speakers|Headset Earphone|Microphone|Microphone", "Headset Microphone")]
-        public async Task SetsOneDefaultDeviceByNameAndLeavesTheOthers(int job, string deviceName, string defaults, string previousName)
+        [InlineData(0, "Headset Earphone", "Headset Earphone|Headset Earphone|Microphone|Headset Microphone", "Speakers")]
+        [InlineData(1, "Speakers", "Speakers|Speakers|Microphone|Headset Microphone", "Headset Earphone")]
+        [InlineData(2, "Headset Microphone", "Speakers|Headset Earphone|Headset Microphone|Headset Microphone", "Microphone")]
+        [InlineData(3, "Microphone", "Speakers|Headset Earphone|Microphone|Microphone", "Headset Microphone")]
+        public async Task SetsOneDefaultDeviceByNameAndLeavesTheOthers(int setterIndex, string deviceName, string defaults, string previousName)
         {
             Func<string, Task<bool>> setDefault = new Func<string, Task<bool>>[]
             {
                 BRAudio.SetDefaultPlaybackDeviceByDeviceFriendlyName, BRAudio.SetDefaultPlaybackCommunicationDeviceFriendlyName,
                 BRAudio.SetDefaultRecordingDeviceByDeviceFriendlyName, BRAudio.SetDefaultRecordingCommunicationDeviceFriendlyName
-            }[job - 3];
+            }[setterIndex];
             Assert.Equal(DEFAULTS, Defaults());
             Assert.True(await setDefault(deviceName));
             Assert.Equal(defaults, Defaults());
